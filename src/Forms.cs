@@ -17,7 +17,7 @@ namespace ZenneLor {
         }
 
         // ------------------------------------------------- AcroForm: câmpuri de semnătură
-        private static string Text(PdfObj o) {
+        internal static string Text(PdfObj o) {
             var s = o as PStr;
             if (s == null) return null;
             // Raw holds the string with its delimiters: a leading '<' means hex, anything else a
@@ -78,6 +78,14 @@ namespace ZenneLor {
             // number becomes 0.
             if (rect != null && rect.Items.Count == 4)
                 sf.Rect = new double[] { Num(doc, rect.Items[0]), Num(doc, rect.Items[1]), Num(doc, rect.Items[2]), Num(doc, rect.Items[3]) };
+            if (sf.Rect != null) { sf.W = Math.Abs(sf.Rect[2] - sf.Rect[0]); sf.H = Math.Abs(sf.Rect[3] - sf.Rect[1]); }
+            var lk = doc.Resolve(d.Get("Lock")) as PDict;
+            if (lk != null) {
+                var act = lk.Get("Action") as PName;
+                sf.LockAction = act == null ? null : act.V;
+                var lf = doc.Resolve(lk.Get("Fields")) as PArr;
+                if (lf != null) { sf.LockFields = new List<string>(); foreach (var o in lf.Items) sf.LockFields.Add(Text(doc.Resolve(o))); }
+            }
             var pRef = d.Get("P") as PRef;
             // Page is a zero-based index. A P entry that matches wins; otherwise each page's
             // Annots is searched for this field's object number. Generations are not compared.
