@@ -53,7 +53,7 @@ namespace ZenneLor.Tests {
                 cms.Decode(der.Take(2 + n + len).ToArray());
                 cms.CheckSignature(true);
             }
-            Assert.True(s.EndsWith("%%EOF\n"));
+            Assert.EndsWith("%%EOF\n", s);
         }
     }
 }
