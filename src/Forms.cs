@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace ZenneLor {
@@ -22,7 +23,7 @@ namespace ZenneLor {
             if (s == null) return null;
             // Raw holds the string with its delimiters: a leading '<' means hex, anything else a
             // parenthesised literal.
-            var raw = Encoding.ASCII.GetString(s.Raw);        // literalii stocați intact; hex separat
+            var raw = Encoding.GetEncoding(28591).GetString(s.Raw);        // literalii stocați intact; hex separat
             byte[] b;
             if (raw.StartsWith("<")) {
                 var hex = raw.Trim('<', '>');
@@ -30,7 +31,14 @@ namespace ZenneLor {
                 // Two hex digits per byte, so "<FEFF>" gives the bytes FE FF.
                 for (var i = 0; i < b.Length; i++) b[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
             } else {
-                var escaped = raw.Substring(1, raw.Length - 2).Replace("\\\\", "\u0001").Replace("\\(", "(").Replace("\\)", ")").Replace("\u0001", "\\");
+                // \n \r \t \b \f and \ddd (octal) give one char, a backslash before an end of line
+                // joins the lines, and before any other char it is dropped.
+                var escaped = Regex.Replace(raw.Substring(1, raw.Length - 2), @"\\([0-7]{1,3}|\r\n|.)", m => {
+                    var e = m.Groups[1].Value;
+                    if (e[0] >= '0' && e[0] <= '7') return ((char)(Convert.ToInt32(e, 8) & 0xFF)).ToString();
+                    var k = "nrtbf\r\n".IndexOf(e[0]);
+                    return k < 0 ? e : k < 5 ? "\n\r\t\b\f"[k].ToString() : "";
+                }, RegexOptions.Singleline);
                 // Code page 28591 maps each char 0–255 to the same byte value, which keeps the
                 // bytes as read.
                 b = Encoding.GetEncoding(28591).GetBytes(escaped);

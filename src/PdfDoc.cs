@@ -17,7 +17,8 @@ namespace ZenneLor
         public int Size;
         /// <summary>
         /// Each object number is recorded once. The first section read wins, and free or unknown
-        /// entries are stored as {0, 0}.
+        /// entries are stored as {0, 0}; a table's free entries as {0, table offset}, which its own
+        /// XRefStm may still fill.
         /// </summary>
         private readonly Dictionary<int, long[]> xref = new Dictionary<int, long[]>(); // tip 1: {1, offset}; tip 2: {2, streamObj, index}
         private readonly Dictionary<int, PdfObj> cache = new Dictionary<int, PdfObj>();
@@ -44,7 +45,7 @@ namespace ZenneLor
                 PNum xrefStm = d.Get("XRefStm") as PNum;
                 // A hybrid file's XRefStm is read before /Prev, so its entries take precedence
                 // over older sections.
-                if (xrefStm != null && seen.Add(xrefStm.L)) ReadXrefSection(xrefStm.L, false);
+                if (xrefStm != null && seen.Add(xrefStm.L)) ReadXrefSection(xrefStm.L, false, at);
                 at = prev == null ? -1 : prev.L;
             }
             PNum sz = Trailer.Get("Size") as PNum;
@@ -54,7 +55,7 @@ namespace ZenneLor
             if (Trailer.Get("Encrypt") != null) throw new PdfException("PDF-ul este criptat (cu parolă) - nu poate fi semnat.");
         }
 
-        private PDict ReadXrefSection(long at, bool first)
+        private PDict ReadXrefSection(long at, bool first, long table = -1)
         {
             Parser p = new Parser(Data, (int)at);
             p.SkipWs();
@@ -79,7 +80,7 @@ namespace ZenneLor
                         PNum kind = p.Read() as PNum;
                         int num = first2 + i;
                         if (!xref.ContainsKey(num))
-                            xref[num] = kind != null && kind.Raw == "n" ? new long[] { 1, off } : new long[] { 0, 0 };
+                            xref[num] = kind != null && kind.Raw == "n" ? new long[] { 1, off } : new long[] { 0, at };
                     }
                 }
             }
@@ -106,7 +107,7 @@ namespace ZenneLor
                         long a = Field(d, pos, w1); pos += w1;
                         long gen = Field(d, pos, w2); pos += w2;
                         int num = secs[si] + i;
-                        if (xref.ContainsKey(num)) continue;
+                        if (xref.ContainsKey(num) && (xref[num][0] != 0 || xref[num][1] != table)) continue;
                         if (typ == 1) xref[num] = new long[] { 1, a };
                         else if (typ == 2) xref[num] = new long[] { 2, a, gen };
                         else xref[num] = new long[] { 0, 0 };

@@ -80,15 +80,15 @@ namespace ZenneLor
                         // Closing the writer ends the child's stdin, so its ReadToEnd returns and
                         // it starts signing.
                         w.Close();
-                        // Reading stderr to the end before waiting keeps the child from blocking
-                        // on a full error pipe; the two-minute timeout only starts once stderr
-                        // closes.
-                        string err = p.StandardError.ReadToEnd();
+                        // Reading stderr while waiting keeps the child from blocking on a full
+                        // error pipe, and a child that hangs is killed after two minutes.
+                        var errRead = p.StandardError.ReadToEndAsync();
                         if (!p.WaitForExit(120000))
                         {
                             try { p.Kill(); } catch { }
                             return new Result { Error = "Tokenul nu a răspuns la timp." };
                         }
+                        string err = errRead.Result;
                         // Success needs both exit code 0 and an output file.
                         if (p.ExitCode == 0 && File.Exists(outFile))
                         {
@@ -172,11 +172,11 @@ namespace ZenneLor
             for (Exception x = e; x != null; x = x.InnerException)
             {
                 uint hr = (uint)x.HResult;
+                string m = x.Message ?? "";
+                if (m.IndexOf("blocked", StringComparison.OrdinalIgnoreCase) >= 0 || m.IndexOf("blocat", StringComparison.OrdinalIgnoreCase) >= 0) return 4;
                 // This code counts as a wrong PIN only when its message mentions a PIN.
                 if (hr == 0x8010006Bu || (hr == 0x80090027u && x.Message.IndexOf("PIN", StringComparison.OrdinalIgnoreCase) >= 0)) return 3;
                 if (hr == 0x8010006Cu) return 4;
-                string m = x.Message ?? "";
-                if (m.IndexOf("blocked", StringComparison.OrdinalIgnoreCase) >= 0 || m.IndexOf("blocat", StringComparison.OrdinalIgnoreCase) >= 0) return 4;
                 if (m.IndexOf("PIN", StringComparison.Ordinal) >= 0 || m.IndexOf("incorrect", StringComparison.OrdinalIgnoreCase) >= 0) return 3;
             }
             return 1;

@@ -31,6 +31,9 @@ namespace ZenneLor.Tests {
                 "SignatureField1 | pagina 1 | 50 600 250 660 | SEMNAT | desen 200x60pt | blocare - ",
                 "SignatureField2 | pagina 2 | 300 600 500 660 | liber | desen 200x60pt | blocare Include SignatureField1" },
                 Util.Run("--fields", input).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            // Fișier hibrid: câmpul stă într-un flux de obiecte, dat doar de /XRefStm (tabelul îl are liber);
+            // numele (C\342mp\040nr\0562) are un octet Latin-1 brut și escape-uri octale.
+            Assert.StartsWith("Câmp nr.2 | pagina 1 | 50 600 250 660 | liber", Util.Run("--fields", Path.Combine(Util.Dir, "data", "hibrid.pdf")).Split('\n')[1]);
         }
     }
 }
