@@ -64,10 +64,7 @@ namespace ZenneLor {
       return 0;
     }
 
-    public static string CnOf(string dn){ return Cn(dn); }
-    public static X509Certificate2[] ChainOf(X509Certificate2 c){ return Chain(c); }
-
-    static string Cn(string dn) { foreach (string p in dn.Split(',')) { string x = p.Trim(); if (x.StartsWith("CN=")) return x.Substring(3).Trim('"'); } return dn; }
+    internal static string Cn(string dn) { foreach (string p in dn.Split(',')) { string x = p.Trim(); if (x.StartsWith("CN=")) return x.Substring(3).Trim('"'); } return dn; }
 
     static List<X509Certificate2> Certs() {
       var list = new List<X509Certificate2>();
@@ -105,7 +102,7 @@ namespace ZenneLor {
         return prov.IndexOf("Smart Card",StringComparison.OrdinalIgnoreCase)>=0;
       } finally { Marshal.FreeHGlobal(ptr); }
     }
-    static X509Certificate2[] Chain(X509Certificate2 c) { var ch = new X509Chain(); ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck; ch.Build(c); return ch.ChainElements.Cast<X509ChainElement>().Select(e=>e.Certificate).Where(x=>x.Subject!=x.Issuer).ToArray(); }
+    internal static X509Certificate2[] Chain(X509Certificate2 c) { var ch = new X509Chain(); ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck; ch.Build(c); return ch.ChainElements.Cast<X509ChainElement>().Select(e=>e.Certificate).Where(x=>x.Subject!=x.Issuer).ToArray(); }
 
     static void Serve() {
       var listener = new TcpListener(IPAddress.Loopback, PORT);

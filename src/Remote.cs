@@ -93,7 +93,7 @@ namespace ZenneLor
                         if (p.ExitCode == 0 && File.Exists(outFile))
                         {
                             failures = 0;
-                            Log("SEMNAT  " + name + (string.IsNullOrEmpty(requester) ? "" : "  (cerut de " + requester + ")") + "  cu " + Program.CnOf(cert.Subject) + (field == null ? "" : "  în " + field));
+                            Log("SEMNAT  " + name + (string.IsNullOrEmpty(requester) ? "" : "  (cerut de " + requester + ")") + "  cu " + Program.Cn(cert.Subject) + (field == null ? "" : "  în " + field));
                             return new Result { Pdf = File.ReadAllBytes(outFile) };
                         }
                         if (p.ExitCode == 3 || p.ExitCode == 4)
@@ -149,7 +149,7 @@ namespace ZenneLor
                 using (AsymmetricAlgorithm key = KeyWithPin(cert, pin))
                 {
                     byte[] pdf = File.ReadAllBytes((string)input["in"]);
-                    byte[] signed = PdfSigner.Sign(pdf, cert, Program.ChainOf(cert), Program.CnOf(cert.Subject),
+                    byte[] signed = PdfSigner.Sign(pdf, cert, Program.Chain(cert), Program.Cn(cert.Subject),
                         "Aprobat de pe telefon", field, key);
                     File.WriteAllBytes((string)input["out"], signed);
                 }
