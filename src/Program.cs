@@ -80,7 +80,7 @@ namespace ZenneLor {
       return list.OrderByDescending(c=>c.NotBefore).ToList();
     }
     [DllImport("crypt32.dll",SetLastError=true)] static extern bool CertGetCertificateContextProperty(IntPtr ctx, uint prop, IntPtr data, ref uint size);
-    const uint KEY_PROV_INFO = 2;
+    internal const uint KEY_PROV_INFO = 2;
     [DllImport("crypt32.dll",SetLastError=true)] static extern bool CryptAcquireCertificatePrivateKey(IntPtr ctx, uint flags, IntPtr para, out IntPtr key, out uint keySpec, out bool callerFree);
     [DllImport("ncrypt.dll")] static extern int NCryptFreeObject(IntPtr h);
     [DllImport("advapi32.dll")] static extern bool CryptReleaseContext(IntPtr h, uint flags);

@@ -198,12 +198,12 @@ namespace ZenneLor
             uint sz = 0;
             // The first call passes no buffer and only fills in the needed size; zero is treated
             // as no private key.
-            if (!CertGetCertificateContextProperty(c.Handle, 2, IntPtr.Zero, ref sz) || sz == 0)
+            if (!CertGetCertificateContextProperty(c.Handle, Program.KEY_PROV_INFO, IntPtr.Zero, ref sz) || sz == 0)
                 throw new CryptographicException("Certificatul nu are cheie privată.");
             IntPtr p = Marshal.AllocHGlobal((int)sz);
             try
             {
-                if (!CertGetCertificateContextProperty(c.Handle, 2, p, ref sz)) throw new CryptographicException("Certificatul nu are cheie privată.");
+                if (!CertGetCertificateContextProperty(c.Handle, Program.KEY_PROV_INFO, p, ref sz)) throw new CryptographicException("Certificatul nu are cheie privată.");
                 // PtrToStructure copies the strings out of the buffer, so freeing it afterwards is
                 // fine.
                 return (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(p, typeof(CRYPT_KEY_PROV_INFO));
