@@ -198,7 +198,7 @@ namespace ZenneLor
     }
 
     // Scriere obiecte PDF
-    internal static class W
+    internal static class PdfWriter
     {
         /// <summary>
         /// PStream is not handled and throws. Dictionaries are written as "&lt;&lt;/Type /Sig

@@ -68,7 +68,7 @@ namespace ZenneLor
 
             MemoryStream ms = new MemoryStream();
             ms.Write(pdf, 0, pdf.Length);
-            if (pdf[pdf.Length - 1] != '\n') W.Str(ms, "\n");
+            if (pdf[pdf.Length - 1] != '\n') PdfWriter.Str(ms, "\n");
             List<long[]> xref = new List<long[]>();
             long sigAt = ms.Position;
             Put(ms, xref, sigRef, sig, null);
@@ -136,10 +136,10 @@ namespace ZenneLor
         {
             xref.Add(new long[] { r.Num, r.Gen, ms.Position });
             if (stream != null) ((PDict)o).Set("Length", new PNum(stream.Length.ToString(CultureInfo.InvariantCulture)));
-            W.Str(ms, r.Num + " " + r.Gen + " obj\n");
-            W.Obj(ms, o);
-            if (stream != null) { W.Str(ms, "\nstream\n"); ms.Write(stream, 0, stream.Length); W.Str(ms, "\nendstream"); }
-            W.Str(ms, "\nendobj\n");
+            PdfWriter.Str(ms, r.Num + " " + r.Gen + " obj\n");
+            PdfWriter.Obj(ms, o);
+            if (stream != null) { PdfWriter.Str(ms, "\nstream\n"); ms.Write(stream, 0, stream.Length); PdfWriter.Str(ms, "\nendstream"); }
+            PdfWriter.Str(ms, "\nendobj\n");
         }
 
         // Tabel xref clasic + trailer, sau flux xref dacă ultimul xref al fișierului e flux.
@@ -182,19 +182,19 @@ namespace ZenneLor
             }
             else
             {
-                W.Str(ms, "xref\n");
+                PdfWriter.Str(ms, "xref\n");
                 int n = 0;
                 for (int i = 0; i < index.Count; i += 2)
                 {
-                    W.Str(ms, index[i] + " " + index[i + 1] + "\n");
+                    PdfWriter.Str(ms, index[i] + " " + index[i + 1] + "\n");
                     for (int j = 0; j < index[i + 1]; j++, n++)
-                        W.Str(ms, xref[n][2].ToString("D10") + " " + xref[n][1].ToString("D5") + " n\r\n");
+                        PdfWriter.Str(ms, xref[n][2].ToString("D10") + " " + xref[n][1].ToString("D5") + " n\r\n");
                 }
-                W.Str(ms, "trailer\n");
-                W.Obj(ms, tr);
-                W.Str(ms, "\n");
+                PdfWriter.Str(ms, "trailer\n");
+                PdfWriter.Obj(ms, tr);
+                PdfWriter.Str(ms, "\n");
             }
-            W.Str(ms, "startxref\n" + at + "\n%%EOF\n");
+            PdfWriter.Str(ms, "startxref\n" + at + "\n%%EOF\n");
         }
 
         private static PDict AppearanceDict(double w, double h)
