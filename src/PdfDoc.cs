@@ -69,7 +69,7 @@ namespace ZenneLor
                     if (Encoding.ASCII.GetString(Data, p.Pos, 7) == "trailer") { p.Pos += 7; return (PDict)p.Read(); }
                     // Each subsection header is "first count". Entries are "offset gen n|f", and
                     // the gen value is ignored.
-                    int first2 = (int)((PNum)p.Read()).L;
+                    int firstNum = (int)((PNum)p.Read()).L;
                     int count = (int)((PNum)p.Read()).L;
                     p.SkipWs();
                     for (int i = 0; i < count; i++)
@@ -78,7 +78,7 @@ namespace ZenneLor
                         p.Read();
                         // "n" and "f" fall through to PNum, so kind.Raw holds the keyword.
                         PNum kind = p.Read() as PNum;
-                        int num = first2 + i;
+                        int num = firstNum + i;
                         if (!xref.ContainsKey(num))
                             xref[num] = kind != null && kind.Raw == "n" ? new long[] { 1, off } : new long[] { 0, at };
                     }
@@ -159,9 +159,9 @@ namespace ZenneLor
                 for (int i = 0; i < n; i++)
                 {
                     int num = (int)((PNum)hdr.Read()).L;
-                    int o2 = (int)((PNum)hdr.Read()).L;
+                    int objOff = (int)((PNum)hdr.Read()).L;
                     // The header holds n pairs "objnum offset", and the last matching pair wins.
-                    if (num == r.Num) off = o2;
+                    if (num == r.Num) off = objOff;
                 }
                 if (off < 0) return PNull.I;
                 // Offsets are relative to /First. Objects inside object streams have no "obj"

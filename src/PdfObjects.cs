@@ -144,20 +144,20 @@ namespace ZenneLor
             // Pos is restored and only the first number is returned, so "[1 2 3]" yields three
             // numbers.
             int save = Pos;
-            int a1;
+            int num;
             // NumberStyles.None accepts digits only, so signed or decimal numbers never start a
             // reference.
-            if (int.TryParse(w, NumberStyles.None, CultureInfo.InvariantCulture, out a1))
+            if (int.TryParse(w, NumberStyles.None, CultureInfo.InvariantCulture, out num))
             {
                 SkipWs();
-                string w2 = Word(); int g2;
-                if (int.TryParse(w2, NumberStyles.None, CultureInfo.InvariantCulture, out g2))
+                string w2 = Word(); int gen;
+                if (int.TryParse(w2, NumberStyles.None, CultureInfo.InvariantCulture, out gen))
                 {
                     SkipWs();
                     // R must be followed by whitespace, a delimiter or the end of data, so a
                     // longer word starting with R is not taken as a reference.
                     if (Pos < b.Length && b[Pos] == 'R' && (Pos + 1 >= b.Length || IsWs(b[Pos + 1]) || IsDelim(b[Pos + 1])))
-                    { Pos++; return new PRef(a1, g2); }
+                    { Pos++; return new PRef(num, gen); }
                 }
                 Pos = save;
             }
