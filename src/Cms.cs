@@ -30,13 +30,13 @@ namespace ZenneLor {
             // Leaving out hashAlgorithm selects the default SHA-256, so certHash must be SHA-256
             // over the whole certificate.
             var essCid = Der.Seq(Der.Oct(certHash), issuerSerial);                    // ESSCertIDv2 cu hash default (SHA-256)
-            var spQual = Der.Seq(Der.Seq(essCid));                                    // SigningCertificateV2 { certs }
+            var signingCert = Der.Seq(Der.Seq(essCid));                                    // SigningCertificateV2 { certs }
 
             // signedAttrs: content-type, message-digest, signing-certificate-v2.
             var attrList = new List<byte[]>();
             attrList.Add(Der.Seq(Der.Oid("1.2.840.113549.1.9.3"), Der.Set(Der.Oid("1.2.840.113549.1.7.1"))));
             attrList.Add(Der.Seq(Der.Oid("1.2.840.113549.1.9.4"), Der.Set(Der.Oct(digest))));
-            attrList.Add(Der.Seq(Der.Oid("1.2.840.113549.1.9.16.2.47"), Der.Set(spQual)));
+            attrList.Add(Der.Seq(Der.Oid("1.2.840.113549.1.9.16.2.47"), Der.Set(signingCert)));
             // DER orders SET OF by encoded bytes. CompareBytes compares byte by byte, and a
             // shorter prefix sorts first.
             attrList.Sort(CompareBytes);                   // SET OF e sortat DER
