@@ -1,19 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace ZenneLor {
     // CMS detașat (PKCS#7 SignedData) pentru dicționarul /Sig.
     internal static class Cms {
-        private const string SHA256 = "2.16.840.1.101.3.4.2.1";
+        private const string SHA256_OID = "2.16.840.1.101.3.4.2.1";
 
         public static byte[] SignDetached(byte[] content, X509Certificate2 cert, X509Certificate2[] chain,
-                                          System.Security.Cryptography.AsymmetricAlgorithm key = null) {
+                                          AsymmetricAlgorithm key = null) {
             byte[] digest;
-            using (var sha = System.Security.Cryptography.SHA256.Create()) digest = sha.ComputeHash(content);
+            using (var sha = SHA256.Create()) digest = sha.ComputeHash(content);
             byte[] certHash;
-            using (var sha = System.Security.Cryptography.SHA256.Create()) certHash = sha.ComputeHash(cert.RawData);
+            using (var sha = SHA256.Create()) certHash = sha.ComputeHash(cert.RawData);
 
             // Numele emitentului și numărul de serie, ca DER decupate din cert (fără re-encodare).
             int _;
@@ -48,18 +49,18 @@ namespace ZenneLor {
             byte[] sig;
             // A supplied key that is not RSA falls through to the ECDSA path, and it throws there
             // if it is not ECDSA either.
-            System.Security.Cryptography.RSA rsa = key != null ? key as System.Security.Cryptography.RSA
-                : System.Security.Cryptography.X509Certificates.RSACertificateExtensions.GetRSAPrivateKey(cert);
+            RSA rsa = key != null ? key as RSA
+                : RSACertificateExtensions.GetRSAPrivateKey(cert);
             byte[] sigAlg;
             if (rsa != null) {
-                sig = rsa.SignData(attrSet, System.Security.Cryptography.HashAlgorithmName.SHA256,
-                                   System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+                sig = rsa.SignData(attrSet, HashAlgorithmName.SHA256,
+                                   RSASignaturePadding.Pkcs1);
                 sigAlg = Der.Seq(Der.Oid("1.2.840.113549.1.1.11"), Der.Null());          // sha256WithRSA
             } else {
-                var ec = key != null ? key as System.Security.Cryptography.ECDsa
-                    : System.Security.Cryptography.X509Certificates.ECDsaCertificateExtensions.GetECDsaPrivateKey(cert);
-                if (ec == null) throw new System.Security.Cryptography.CryptographicException("Certificatul nu are o cheie RSA sau EC utilizabilă.");
-                var raw = ec.SignData(attrSet, System.Security.Cryptography.HashAlgorithmName.SHA256);
+                var ec = key != null ? key as ECDsa
+                    : ECDsaCertificateExtensions.GetECDsaPrivateKey(cert);
+                if (ec == null) throw new CryptographicException("Certificatul nu are o cheie RSA sau EC utilizabilă.");
+                var raw = ec.SignData(attrSet, HashAlgorithmName.SHA256);
                 // ECDsa.SignData returns r and s concatenated at equal length, but CMS needs a DER
                 // SEQUENCE of two INTEGERs.
                 var half = raw.Length / 2;
@@ -68,7 +69,7 @@ namespace ZenneLor {
                 sigAlg = Der.Seq(Der.Oid("1.2.840.10045.4.3.2"));                        // ecdsa-with-SHA256
             }
 
-            var digAlg = Der.Seq(Der.Oid(SHA256));
+            var digAlg = Der.Seq(Der.Oid(SHA256_OID));
             var signerInfo = Der.Seq(
                 Der.Int(1),
                 Der.Seq(issuer, serial),
