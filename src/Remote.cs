@@ -175,7 +175,7 @@ namespace ZenneLor
                 string m = x.Message ?? "";
                 if (m.IndexOf("blocked", StringComparison.OrdinalIgnoreCase) >= 0 || m.IndexOf("blocat", StringComparison.OrdinalIgnoreCase) >= 0) return 4;
                 // This code counts as a wrong PIN only when its message mentions a PIN.
-                if (hr == 0x8010006Bu || (hr == 0x80090027u && x.Message.IndexOf("PIN", StringComparison.OrdinalIgnoreCase) >= 0)) return 3;
+                if (hr == 0x8010006Bu || (hr == 0x80090027u && m.IndexOf("PIN", StringComparison.OrdinalIgnoreCase) >= 0)) return 3;
                 if (hr == 0x8010006Cu) return 4;
                 if (m.IndexOf("PIN", StringComparison.Ordinal) >= 0 || m.IndexOf("incorrect", StringComparison.OrdinalIgnoreCase) >= 0) return 3;
             }
