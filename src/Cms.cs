@@ -31,7 +31,7 @@ namespace ZenneLor {
             // Leaving out hashAlgorithm selects the default SHA-256, so certHash must be SHA-256
             // over the whole certificate.
             var essCid = Der.Seq(Der.Oct(certHash), issuerSerial);                    // ESSCertIDv2 cu hash default (SHA-256)
-            var signingCert = Der.Seq(Der.Seq(essCid));                                    // SigningCertificateV2 { certs }
+            var signingCert = Der.Seq(Der.Seq(essCid));                               // SigningCertificateV2 { certs }
 
             // signedAttrs: content-type, message-digest, signing-certificate-v2.
             var attrList = new List<byte[]>();
